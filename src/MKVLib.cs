@@ -824,6 +824,9 @@ namespace MKVLibrary {
       tagsWritten = chaptersWritten = clustersWritten = NoSecondarySeekNeeded = cuesWritten = attachmentsWritten = tracksWritten = segmentInfoWritten = false;
       segmentDataOffset = -1;
       timecodeScale = 1000000;
+      duration = date = durationLength = dumpLevel = 0;
+      ChapterEditionUID = 0;
+      SegmentUID = null;
       readComplete = false;
 
       backTrace = new LinkedList<stackElement>();
@@ -836,10 +839,10 @@ namespace MKVLibrary {
 
       // FileShare.ReadWrite is required so that the write stream opened next can share the file
       // with this reader.
-      br = new BinaryReader(File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+      br = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1));
 
       if (readOnly == false)
-        bw = new BinaryWriter(File.Open(filename, FileMode.Open, FileAccess.Write, FileShare.ReadWrite));
+        bw = new BinaryWriter(new FileStream(filename, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1));
 
       long size = br.BaseStream.Length;
 
@@ -864,6 +867,8 @@ namespace MKVLibrary {
 
         backTrace.RemoveLast();
       }// End of while
+
+      long scanEnd = br.BaseStream.Position;
 
       // The secondary seek head is read only when it lies past where the first scan stopped; one
       // before that point was already seen. Parsing resumes at top level from that offset.
@@ -893,6 +898,14 @@ namespace MKVLibrary {
           backTrace.RemoveLast();
         }// End of while
       }// End of if - read secondary SeekHead
+
+      // An Info past where the first scan stopped, where WriteData appends one that has no room
+      // left, is read from its seek position.
+      if (segmentInfoOffset > scanEnd) {
+        br.BaseStream.Seek(segmentInfoOffset, SeekOrigin.Begin);
+        readComplete = false;
+        Info(GetID().len);
+      }// End of if - read Info past the first Cluster
 
       if (segmentOffset == -1)
         RaiseCustomException("No Segment Element in file.");
@@ -935,8 +948,8 @@ namespace MKVLibrary {
 
     /// <summary>
     /// For example, an original 4-byte duration of 1234.5 is written back as a 4-byte float with
-    /// its bytes reversed to big-endian. A zero duration with no known width writes a single zero
-    /// byte. Any other case writes nothing.
+    /// its bytes reversed to big-endian. A zero duration with no known width writes an 8-byte zero,
+    /// the width Duration reads back. Any other case writes nothing.
     /// </summary>
     static void WriteDuration() {
       byte[] ba;
@@ -947,7 +960,7 @@ namespace MKVLibrary {
       else if (durationLength == 8)
         ba = BitConverter.GetBytes(duration);
       else if (duration == 0)
-        ba = new byte[1];
+        ba = new byte[8];
       else
         return;
 
@@ -959,7 +972,7 @@ namespace MKVLibrary {
       for (var x = 0; x < ba.Length; x++)
         ba2[i--] = ba[x];
 
-      PutDataSize(durationLength, true);
+      PutDataSize(ba.Length, true);
 
       bw.Write(ba2);
     }
@@ -1095,11 +1108,11 @@ namespace MKVLibrary {
       size = delta = 0;
 
       if (tags.name != null) {
-        // Same-length titles are overwritten in place. The lengths compared are character counts
-        // of the strings.
-        if ((titleOffset != -1) && (tags.name.Length == title.Length))    // This should be the most common case
+        // Same-length titles are overwritten in place. The lengths compared are UTF-8 byte counts,
+        // since those are what is written.
+        if ((titleOffset != -1) && (encoding.GetByteCount(tags.name) == encoding.GetByteCount(title)))    // This should be the most common case
           WriteString(titleOffset, tags.name);
-        else if ((titleOffset == -1) || ((tags.name.Length + 3) > title.Length)) {
+        else if ((titleOffset == -1) || ((encoding.GetByteCount(tags.name) + 3) > encoding.GetByteCount(title))) {
           // Void the Info Element
           br.BaseStream.Position = segmentInfoOffset;
           MKID m = GetID();
@@ -1111,9 +1124,9 @@ namespace MKVLibrary {
           // Estimates the size of the new Info: the old size plus the growth of the title. When
           // there was no title, 2 is the Title ID and GetDataSizeLength gives its size field.
           if (title == null)
-            size = size + tags.name.Length + 2 + GetDataSizeLength(tags.name.Length);
+            size = size + encoding.GetByteCount(tags.name) + 2 + GetDataSizeLength(encoding.GetByteCount(tags.name));
           else
-            size = size + tags.name.Length - title.Length;
+            size = size + encoding.GetByteCount(tags.name) - encoding.GetByteCount(title);
 
           // try to reuse a void first that is big enough to hold everything
           newVoid.offset = 0;
@@ -1465,10 +1478,6 @@ namespace MKVLibrary {
           CreateSeek(ref seekData, 290298740, secondaryOffset);
 
           seekSize = seekData.Count - count;
-
-          // Until the secondary is known to be needed, the space taken by its Seek entry is added
-          // back to the limit.
-          maxSize += seekSize;
         }// End of if - shortcut for when we know there is no secondary seek at all
         else {
           if (debugging)
@@ -1487,6 +1496,10 @@ namespace MKVLibrary {
 
           return null;  // can't even fit the Seek to the secondary in and not enough room left to write a void, get a new SeekHead
         } else {
+          // Until the secondary is known to be needed, the space taken by its Seek entry is added
+          // back to the limit.
+          maxSize += seekSize;
+
           // Blocks that do not exist count as already written, so no secondary entry is made for
           // them.
           if (tagsOffset == -1)
@@ -1752,9 +1765,9 @@ namespace MKVLibrary {
 
     /// <summary>
     /// Builds the whole Attachments element. Cover art comes first, then the Kodi NFO, then the
-    /// file's other attachments. Other images and any existing kodi-metadata entry are left out,
-    /// because the first two slots replace them. Returns null when nothing is toggled and the file
-    /// had no attachments.
+    /// file's other attachments. When cover art is toggled, other images are left out, and when the
+    /// Kodi NFO is toggled, any existing kodi-metadata entry is, because the first two slots
+    /// replace them. Returns null when nothing is toggled and the file had no attachments.
     /// </summary>
     static byte[] CreateAttachments(MKVTags tags) {
       if ((tags.coverArtToggle == false) && (tags.KodiNFOToggle == false) && (attachments.Count == 0))
@@ -1782,7 +1795,7 @@ namespace MKVLibrary {
       }
 
       foreach (coverData cd in attachments) {
-        if (cd.data != null && !cd.mimeType.StartsWith("image") && cd.filename != "kodi-metadata") {
+        if (cd.data != null && !(tags.coverArtToggle && cd.mimeType.StartsWith("image")) && !(tags.KodiNFOToggle && cd.filename == "kodi-metadata")) {
           baTmp = AddAttachment(cd);
 
           var len = baData.Length;
@@ -2076,17 +2089,17 @@ namespace MKVLibrary {
 
         bNameLen[i] = CreateDataSizeField(bName[i].Length);
 
-        bHLen[i] = CreateDataSizeField(bName[i].Length + bNameLen[i].Length + 1);
+        bHLen[i] = CreateDataSizeField(bName[i].Length + bNameLen[i].Length + 1 + 6);
         bTimeStampLen[i] = CreateDataSizeField(GetDataSizeLength(tsTmp2));
         bEndTimeStampLen[i] = CreateDataSizeField(GetDataSizeLength(eTSTmp2));
 
-        xLen = 4 + bNameLen[i].Length + bHLen[i].Length + bTimeStampLen[i].Length + GetDataSizeLength(tsTmp2) + bEndTimeStampLen[i].Length + GetDataSizeLength(eTSTmp2) + bName[i].Length;
+        xLen = 4 + bNameLen[i].Length + bHLen[i].Length + bTimeStampLen[i].Length + GetDataSizeLength(tsTmp2) + bEndTimeStampLen[i].Length + GetDataSizeLength(eTSTmp2) + bName[i].Length + 11 + 7 + 6;
 
         bSLen[i] = CreateDataSizeField(xLen);
 
-        // 11 is the ChapterUID (2 + 1 + 8), 7 is the language string (2 + 1 + 3), and 6 is the two
-        // chapter flags (3 bytes each). The 1 is the ChapterAtom ID.
-        baLen += 1 + xLen + bSLen[i].Length + 11 + 7 + 6;
+        // 11 is the ChapterUID (2 + 1 + 8), 7 is the two chapter flags (3 + 4 bytes), and 6 is the
+        // language string (2 + 1 + 3), all counted in xLen. The 1 is the ChapterAtom ID.
+        baLen += 1 + xLen + bSLen[i].Length;
       }
 
       bAtomSize = CreateDataSizeField(baLen);
@@ -2876,6 +2889,11 @@ namespace MKVLibrary {
         tag1.encodedByToggle = true;
       }
 
+      if ((tag1.IMDBToggle == false) && (tag2.IMDB != null)) {
+        tag1.IMDB = tag2.IMDB;
+        tag1.IMDBToggle = true;
+      }
+
       if ((tag1.keywordsToggle == false) && (tag2.keywords != null)) {
         tag1.keywords = tag2.keywords;
         tag1.keywordsToggle = true;
@@ -2939,6 +2957,10 @@ namespace MKVLibrary {
       // duration is in timecode ticks, so multiplying by the scale gives nanoseconds. For example,
       // 5000.0 × 1,000,000 / 1,000,000 = 5000 ms.
       tags.duration = (long)((duration * timecodeScale) / 1000000.0);
+
+      tags.title = title;
+      tags.MuxApp = muxingApp;
+      tags.WriteApp = writingApp;
 
       dumpLevel--;
 
