@@ -1110,9 +1110,11 @@ namespace MKVLibrary {
       if (tags.name != null) {
         // Same-length titles are overwritten in place. The lengths compared are UTF-8 byte counts,
         // since those are what is written.
-        if ((titleOffset != -1) && (encoding.GetByteCount(tags.name) == encoding.GetByteCount(title)))    // This should be the most common case
+        int nameBytes = encoding.GetByteCount(tags.name), titleBytes = encoding.GetByteCount(title);
+
+        if ((titleOffset != -1) && (nameBytes == titleBytes))    // This should be the most common case
           WriteString(titleOffset, tags.name);
-        else if ((titleOffset == -1) || ((encoding.GetByteCount(tags.name) + 3) > encoding.GetByteCount(title))) {
+        else if ((titleOffset == -1) || ((nameBytes + 3) > titleBytes)) {
           // Void the Info Element
           br.BaseStream.Position = segmentInfoOffset;
           MKID m = GetID();
@@ -1124,9 +1126,9 @@ namespace MKVLibrary {
           // Estimates the size of the new Info: the old size plus the growth of the title. When
           // there was no title, 2 is the Title ID and GetDataSizeLength gives its size field.
           if (title == null)
-            size = size + encoding.GetByteCount(tags.name) + 2 + GetDataSizeLength(encoding.GetByteCount(tags.name));
+            size = size + nameBytes + 2 + GetDataSizeLength(nameBytes);
           else
-            size = size + encoding.GetByteCount(tags.name) - encoding.GetByteCount(title);
+            size = size + nameBytes - titleBytes;
 
           // try to reuse a void first that is big enough to hold everything
           newVoid.offset = 0;
