@@ -167,8 +167,8 @@ namespace MKVLibrary {
 
     #region tag parsing structs
     /// <summary>
-    /// Only TargetType is used when decoding names. A nonzero TagTrackUID makes ReadTag keep the
-    /// whole Tag as raw bytes instead of decoding it.
+    /// Only TargetType is used when decoding names. A nonzero UID makes ReadTag keep the whole Tag
+    /// as raw bytes instead of decoding it.
     /// </summary>
     struct targetData {
       public uint TargetTypeValue;
@@ -425,22 +425,22 @@ namespace MKVLibrary {
       listOfTags = new List<byte[]>();
       listOfUnknownTags = new List<tagData>();
 
-      // The reader is closed even when parsing throws. br is cleared first, so a failed open does
-      // not close a stale reader left from the last call.
+      // The reader and the debug file are closed even when parsing throws. br is cleared first, so
+      // a failed open does not close a stale reader left from the last call.
       try {
         br = null;
         tags = OpenFile(filename, true);
       } finally {
         if (br != null)
           br.Close();
+
+        if (debugging)
+          debugFile.Close();
       }
 
       // Closes a writer left open by an earlier WriteMKV.
       if (bw != null)
         bw.Close();
-
-      if (debugging)
-        debugFile.Close();
 
       return tags;
     }// End of ReadMKVTags
@@ -465,21 +465,27 @@ namespace MKVLibrary {
 
       attachments = new ArrayList();
 
-      // Reading must come first. It fills the offsets, voids and preserved raw tags that WriteData
-      // relies on.
-      fileTags = OpenFile(filename, false);
+      // The streams and the debug file are closed even when reading or writing throws.
+      try {
+        // Reading must come first. It fills the offsets, voids and preserved raw tags that
+        // WriteData relies on.
+        fileTags = OpenFile(filename, false);
 
-      // After the merge, tags holds the full set to write. Fields the caller left untoggled now
-      // carry the file's values.
-      MergeTags(ref tags, fileTags);
+        // After the merge, tags holds the full set to write. Fields the caller left untoggled now
+        // carry the file's values.
+        MergeTags(ref tags, fileTags);
 
-      WriteData(tags);
+        WriteData(tags);
+      } finally {
+        if (br != null)
+          br.Close();
 
-      br.Close();
-      bw.Close();
+        if (bw != null)
+          bw.Close();
 
-      if (debugging)
-        debugFile.Close();
+        if (debugging)
+          debugFile.Close();
+      }
 
       return true;
     }// End of WriteMKV
@@ -991,7 +997,7 @@ namespace MKVLibrary {
 
     /// <summary>
     /// Writes a complete Info element at offset. Passing -1 appends it at the end of the file. A
-    /// header is built from scratch unless offset is the existing Info, in which case its size
+    /// header is built from scratch unless an Info element is at offset, in which case its size
     /// field is reused and back-patched at the end. segmentInfoOffset is updated to the new
     /// location.
     /// </summary>
@@ -1022,7 +1028,7 @@ namespace MKVLibrary {
       }
 
       // Need to create Info element from scratch
-      if (offset != segmentInfoOffset) {
+      if (m.ID != "1549A966") {
         // 0x20 followed by two zero bytes is a 3-byte size field holding 0. It is a placeholder
         // that PutDataSize fills in once the payload length is known.
         ba = new byte[] { 0x15, 0x49, 0xA9, 0x66, 0x20, 0x00, 0x00 }; // Header with a 3 byte data size field
@@ -1046,10 +1052,23 @@ namespace MKVLibrary {
       SafeWriteString(new byte[] { 0x4D, 0x80 }, muxingApp);
       SafeWriteString(new byte[] { 0x57, 0x41 }, writingApp);
 
-      ba = new byte[] { 0x44, 0x89 };
-      bw.Write(ba);
+      // Duration is written only when the file had one. WriteData sizes the new Info from the old
+      // one, which has no room for a Duration it lacked.
+      if (durationLength != 0) {
+        ba = new byte[] { 0x44, 0x89 };
+        bw.Write(ba);
 
-      WriteDuration();
+        WriteDuration();
+      }
+
+      // A date read from the file is written back as the 8-byte integer it is stored as. 0 means
+      // the file had none.
+      if (date != 0) {
+        ba = new byte[] { 0x44, 0x61 };
+        bw.Write(ba);
+        PutDataSize(8, true);
+        bw.Write(NumberToByteArray(date, 8));
+      }
 
       SafeWriteString(new byte[] { 0x7B, 0xA9 }, newTitle);
 
@@ -1123,21 +1142,23 @@ namespace MKVLibrary {
           bw.BaseStream.Position = segmentInfoOffset;
           CreateVoid(segmentInfoOffset, size, true);
 
-          // Estimates the size of the new Info: the old size plus the growth of the title. When
-          // there was no title, 2 is the Title ID and GetDataSizeLength gives its size field.
-          if (title == null)
-            size = size + nameBytes + 2 + GetDataSizeLength(nameBytes);
+          // Estimates the size of the new Info: the old payload, the 7-byte header WriteInfo writes,
+          // and the growth of the title and its size field. When there was no title, 2 is the Title
+          // ID and GetDataSizeLength gives its size field.
+          if (titleOffset == -1)
+            size = m.len + 7 + nameBytes + 2 + GetDataSizeLength(nameBytes);
           else
-            size = size + nameBytes - titleBytes;
+            size = m.len + 7 + nameBytes + GetDataSizeLength(nameBytes) - titleBytes - GetDataSizeLength(titleBytes);
 
-          // try to reuse a void first that is big enough to hold everything
+          // try to reuse a void first that is big enough to hold everything and leave at least 3
+          // bytes for the Void that WriteInfo writes after it
           newVoid.offset = 0;
 
           // start from the end of the voids, since they are always appended to the end
           for (var i = voids.Count - 1; i >= 0; i--) {
             vs = voids[i];
 
-            if (vs.len >= size) {
+            if (vs.len >= size + 3) {
               blockFilled = true;
               newVoid = vs;
               break;
@@ -1190,10 +1211,11 @@ namespace MKVLibrary {
       if (tags.coverArtToggle || tags.KodiNFOToggle) {
         // if attachments already existed
         if (attachmentsOffset != -1) {
-          // If we have some cover art to update
-          if (tags.coverArt.data != null || tags.KodiNFO.data != null) {
-            ba = CreateAttachments(tags);
+          ba = CreateAttachments(tags);
 
+          // If any attachment is left to write. 5 bytes are only the Attachments ID and an empty
+          // size field.
+          if (ba.Length > 5) {
             if (debugging) {
               debugFile.WriteLine("Writing attachments at " + dah(attachmentsOffset) + " with length " + dah(ba.Length));
             }
@@ -1205,7 +1227,7 @@ namespace MKVLibrary {
             if (debugging) {
               debugFile.WriteLine("attachments increase segment by " + dah(size));
             }
-          }// End of if - write new cover art
+          }// End of if - write attachments
           else {
             if (debugging)
               debugFile.WriteLine("Deleting attachments at " + dah(attachmentsOffset));
@@ -1459,7 +1481,7 @@ namespace MKVLibrary {
         seekData.Add(0);
         seekData.Add(0);
 
-        count = 0;
+        count = seekData.Count;
 
         if (NoSecondarySeekNeeded == false) {
           // kill the old one
@@ -1786,7 +1808,7 @@ namespace MKVLibrary {
       }
 
       if (tags.KodiNFOToggle) {
-        coverData cd = GetKodiNFO(tags);
+        coverData cd = tags.KodiNFO;
         baTmp = AddAttachment(cd);
 
         if (cd.data != null) {
@@ -2702,7 +2724,7 @@ namespace MKVLibrary {
 
     /// <summary>
     /// Builds the whole Tags element. It contains the simple tags, the target-level tags, and the
-    /// raw track-targeted Tags kept from the file, in that order. Returns null only when all three
+    /// raw UID-targeted Tags kept from the file, in that order. Returns null only when all three
     /// are empty.
     /// </summary>
     static byte[] CreateTags(MKVTags tags) {
@@ -3175,7 +3197,8 @@ namespace MKVLibrary {
 
     /// <summary>
     /// Decodes one Tag and appends its SimpleTags to tags or to the unknown list. A Tag aimed at a
-    /// specific track is kept as raw bytes in listOfTags and written back unchanged.
+    /// specific track, edition, chapter or attachment is kept as raw bytes in listOfTags and
+    /// written back unchanged.
     /// </summary>
     static void ReadTag(long len, ref MKVTags tags) {
       dumpLevel += 2;
@@ -3210,7 +3233,7 @@ namespace MKVLibrary {
 
             // Copies the whole Tag, header included, and stops. Any SimpleTags already read from
             // it are dropped rather than decoded.
-            if (td.TagTrackUID != 0) {
+            if (td.TagTrackUID != 0 || td.TagEditionUID != 0 || td.TagChapterUID != 0 || td.TagAttachmentUID != 0) {
               br.BaseStream.Position = startPos;
               listOfTags.Add(br.ReadBytes(ClampToRemaining(startLen)));
 
@@ -3337,7 +3360,7 @@ namespace MKVLibrary {
       bw.Write((byte)0xEC);
       PutDataSize(blockLength, true, dataLenSize);
 
-      vs.len = bw.BaseStream.Position - vs.offset;
+      vs.len = bw.BaseStream.Position - vs.offset + blockLength;
 
       voids.Add(vs);
 
@@ -3405,7 +3428,7 @@ namespace MKVLibrary {
 
         bw.Write((byte)0xEC);
 
-        dataSize = CreateDataSizeField(s - mki.dsLen - 1, mki.dsLen);
+        dataSize = CreateDataSizeField(s - 9, 8);
 
         for (x = dataSize.Length - 1; x >= 0; x--)
           bw.Write(dataSize[x]);

@@ -19,14 +19,13 @@ namespace MKVLibTests {
     }// End of Copy
 
     /// <summary>
-    /// A file made by hand: EBML header, Segment, the given SeekHead, an Info without Duration at
-    /// the SeekHead's end, and an empty Cluster. Nothing follows the SeekHead but the Info.
+    /// A file made by hand: EBML header, Segment, the given SeekHead and any Void after it, the given
+    /// Info, by default one without Duration or Title, and an empty Cluster.
     /// </summary>
-    static string HandBuilt(string seekHead) {
-      string info = "1549A966952AD7B1830F42404D808474657374574184746573741F43B67583E78100";
+    static string HandBuilt(string seekHead, string info = "1549A966952AD7B1830F42404D80847465737457418474657374") {
       string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mkv");
 
-      File.WriteAllBytes(path, Convert.FromHexString("1A45DFA38B4282886D6174726F736B6118538067010000000000" + (seekHead.Length / 2 + 34).ToString("X4") + seekHead + info));
+      File.WriteAllBytes(path, Convert.FromHexString("1A45DFA38B4282886D6174726F736B6118538067010000000000" + ((seekHead.Length + info.Length) / 2 + 8).ToString("X4") + seekHead + info + "1F43B67583E78100"));
       return path;
     }// End of HandBuilt
 
@@ -46,6 +45,7 @@ namespace MKVLibTests {
       p.WaitForExit();
       Assert.True(p.ExitCode == 0, output);
       Assert.DoesNotMatch("invalid|Unknown element", output);
+      Assert.Contains("+ Cluster", output);
       return output;
     }// End of MkvInfo
 
@@ -157,10 +157,15 @@ namespace MKVLibTests {
     [Fact]
     public void WriteMovesALongerTitleAndWritesOthersInPlace() {
       string file = Copy("full.mkv");
-      byte[] segmentUID = (byte[])MKVLib.SegmentUID.Clone();
 
-      // "Info Titlé" has as many characters as "Info Title" but one more byte.
-      foreach (string name in new string[] { "Info Titlé", "Short", "Shirt" }) {
+      MKVLib.ReadMKVTags(file);
+
+      byte[] segmentUID = (byte[])MKVLib.SegmentUID.Clone();
+      long date = MKVLib.date;
+
+      // "Info Titlé" has as many characters as "Info Title" but one more byte. "Shir" is 1 byte
+      // shorter than "Shirt", too few for a Void after it, so it moves too.
+      foreach (string name in new string[] { "Info Titlé", "Short", "Shirt", "Shir" }) {
         MKVLib.MKVTags tags = new MKVLib.MKVTags();
 
         tags.name = name;
@@ -172,8 +177,19 @@ namespace MKVLibTests {
         Assert.Equal(name, tags.name);
         Assert.Equal(3500, tags.duration);
         Assert.Equal(segmentUID, MKVLib.SegmentUID);
+        Assert.Equal(date, MKVLib.date);
         Assert.Contains("Title: " + name, MkvInfo(file));
       }
+
+      // An Info with the Title "Hand built" and no Duration takes a shorter title in place.
+      file = HandBuilt(FullSeekHead, "1549A966A22AD7B1830F42404D808474657374574184746573747BA98A48616E64206275696C74");
+
+      MKVLib.MKVTags hand = new MKVLib.MKVTags();
+
+      hand.name = "Hand";
+      hand.nameToggle = true;
+      MKVLib.WriteMKV(file, hand);
+      Assert.Contains("Title: Hand\n", MkvInfo(file));
     }
 
     [Fact]
@@ -203,12 +219,20 @@ namespace MKVLibTests {
       Assert.Equal(tags.KodiNFO.data, read.KodiNFO.data);
       Assert.Equal("cover.png", read.coverArt.filename);
 
+      // Removing the cover art keeps the Kodi NFO, and removing that too removes the Attachments.
       tags = new MKVLib.MKVTags();
       tags.coverArtToggle = true;
       MKVLib.WriteMKV(file, tags);
 
       read = MKVLib.ReadMKVTags(file);
       Assert.Null(read.coverArt.data);
+      Assert.Equal(new byte[] { 60, 62 }, read.KodiNFO.data);
+
+      tags.coverArtToggle = false;
+      tags.KodiNFOToggle = true;
+      MKVLib.WriteMKV(file, tags);
+
+      read = MKVLib.ReadMKVTags(file);
       Assert.Null(read.KodiNFO.data);
       Assert.DoesNotContain("Attachments", MkvInfo(file));
     }
@@ -243,6 +267,15 @@ namespace MKVLibTests {
       Assert.Null(read.chapters);
       Assert.Equal("cover.png", read.coverArt.filename);
       Assert.DoesNotContain("Chapters", MkvInfo(file));
+
+      // New chapters go last in the file. Their element is 129 bytes, with a 1-byte size field, and
+      // is replaced again.
+      tags.chapters = new MKVLib.chapData[] { new MKVLib.chapData { title = new string('M', 62), startTime = 0, endTime = 1000 } };
+      MKVLib.WriteMKV(file, tags);
+      MKVLib.WriteMKV(file, tags);
+
+      AssertChapter(MKVLib.ReadMKVTags(file).chapters[0], tags.chapters[0].title, 0, 1000);
+      MkvInfo(file);
     }
 
     [Fact]
@@ -275,6 +308,24 @@ namespace MKVLibTests {
       Assert.Equal("Hand built", read.title);
       Assert.Equal("test", read.WriteApp);
       Assert.Contains("Attachments", MkvInfo(file));
+
+      // The 36-byte Void is 1 byte short of holding the new Info and a Void after it. With that
+      // Void, the primary holds three Seeks besides the one to a secondary: the fourth goes to a
+      // secondary seek head.
+      file = HandBuilt("114D9B7440154DBB9253AB841549A96653AC88000000000000003FECA2" + new string('0', 68));
+      tags.name = "Hand";
+      tags.nameToggle = true;
+      tags.chapters = new MKVLib.chapData[] { new MKVLib.chapData { title = "Only", startTime = 0, endTime = 1000 } };
+      tags.chaptersToggle = true;
+      tags.coverArt = new MKVLib.coverData { filename = "cover.png", mimeType = "image/png", data = new byte[] { 1 } };
+      tags.coverArtToggle = true;
+      MKVLib.WriteMKV(file, tags);
+
+      read = MKVLib.ReadMKVTags(file);
+      Assert.Equal("Hand", read.title);
+      AssertChapter(read.chapters[0], "Only", 0, 1000);
+      Assert.Equal("cover.png", read.coverArt.filename);
+      MkvInfo(file);
     }
   }// End of MKVLibTests
 }// End of MKVLibTests namespace
